@@ -891,7 +891,7 @@ public sealed class TerminalView : FrameworkElement
     /// <summary>
     /// Holding Shift bypasses the child's mouse mode, so the user can still select text.
     /// </summary>
-    bool MouseReporting => Parser.MouseMode != MouseMode.Off && (Keyboard.Modifiers & ModifierKeys.Shift) == 0;
+    bool MouseReporting => Parser.MouseMode != MouseMode.None && (Keyboard.Modifiers & ModifierKeys.Shift) == 0;
 
     /// <summary>
     /// Button codes are 0, 1 and 2 for left, middle and right, 3 for motion with no button and
@@ -973,7 +973,7 @@ public sealed class TerminalView : FrameworkElement
         var p = e.GetPosition(this);
         var (vi, col, row) = HitTest(p);
         // While a reported button is held, motion is sent only in Drag mode or above.
-        if (_reportingButton >= 0 && MouseReporting && Parser.MouseMode >= MouseMode.Drag)
+        if (_reportingButton >= 0 && MouseReporting && Parser.MouseMode >= MouseMode.Button)
         { ReportMouse(_reportingButton, Math.Min(col, Buffer.Cols - 1), row, false, true); return; }
         // In Any mode, motion with no button held is reported with button code 3.
         if (MouseReporting && Parser.MouseMode == MouseMode.Any && _reportingButton < 0)
