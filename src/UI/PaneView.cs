@@ -54,6 +54,39 @@ public sealed class PaneView : Grid
     public event Action<PaneView, int, int>? ProgressChanged;
     public event Action<PaneView>? BellRang;
 
+    /// <summary>
+    /// A preview pane shows the look only and never starts a shell; cwd, when given, is where the
+    /// session starts instead of the profile's folder.
+    /// </summary>
+    public PaneView(Profile profile, string? cwd, bool preview)
+    {
+        Profile = profile;
+        Cwd = cwd!;
+        _initialCwd = cwd;
+        _preview = preview;
+        Term = new Terminal.TerminalView();
+        Children.Add(_bgColor);
+        Children.Add(_bgImage);
+        Children.Add(Term);
+        Children.Add(_flash);
+        Children.Add(_activeOutline);
+
+        Term.GridResized += OnTermResized;
+        Term.SendToChild += OnTermInput;
+        Term.TitleChanged += OnTitle;
+        Term.BellRang += OnBell;
+        Term.ProgressChanged += OnProgress;
+        Term.CwdChanged += OnCwd;
+        Term.OutputActivity += OnFirstOutput;
+        Term.SelectionFinished += OnSelectionMade;
+        Term.PasteRequested += PasteClipboard;
+        Term.MouseRightButtonUp += OnRightClick;
+        Term.GotKeyboardFocus += OnKeyboardFocus;
+        PreviewMouseDown += OnMouseDown;
+        Loaded += OnLoaded;
+        SizeChanged += OnSizeChanged;
+    }
+
     public void ApplyAppearance(AppSettings settings, Profile profile)
     {
         Profile = profile;
@@ -140,8 +173,8 @@ public sealed class PaneView : Grid
     }
 
     /// <summary>Active-pane outline, shown only with 2+ panes.</summary>
-    public void SetActive(bool active, bool multiPane)
-        => _activeOutline.Visibility = active && multiPane ? Visibility.Visible : Visibility.Collapsed;
+    public void SetActive(bool active, bool multiple)
+        => _activeOutline.Visibility = active && multiple ? Visibility.Visible : Visibility.Collapsed;
 
     public void Zoom(double delta, bool reset = false)
     {
@@ -235,7 +268,7 @@ public sealed class PaneView : Grid
         // Disposing first makes the old session's later Exited notification fail the reference
         // check in OnExit.
         _pty?.Dispose(); _pty = null;
-        Term.Parser.Feed("Ƽ"u8); // reset
+        Term.Parser.Feed("\u001bc"u8); // reset
         StartSession();
     }
 
