@@ -73,7 +73,8 @@ public sealed class ConPty : IDisposable
             const int PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE = 0x20016;
             if (!UpdateProcThreadAttribute(attrs, 0, PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE, hpc, IntPtr.Size, IntPtr.Zero, IntPtr.Zero))
                 throw new Win32Exception();
-            var si = new STARTUPINFOEX { StartupInfo = { cb = Marshal.SizeOf<STARTUPINFOEX>() }, lpAttributeList = attrs };
+            // STARTF_USESTDHANDLES with no handles keeps the child off this process's own std handles.
+            var si = new STARTUPINFOEX { StartupInfo = { cb = Marshal.SizeOf<STARTUPINFOEX>(), dwFlags = 0x100 }, lpAttributeList = attrs };
             const uint EXTENDED_STARTUPINFO_PRESENT = 0x80000, CREATE_UNICODE_ENVIRONMENT = 0x400;
             if (!CreateProcess(null, new StringBuilder(commandLine), IntPtr.Zero, IntPtr.Zero, false,
                     EXTENDED_STARTUPINFO_PRESENT | CREATE_UNICODE_ENVIRONMENT, EnvironmentBlock(env), workingDirectory, ref si, out var pi))
