@@ -26,10 +26,10 @@ public static class Shells
     {
         if (_detected is not null && !force) return _detected;
         var found = new List<Profile>();
-        void Add(string id, string name, string? exe, string? args = null, string icon = "\uE756")
+        void Add(string id, string name, string? exe, string? args = null)
         {
             if (exe is not null && File.Exists(exe))
-                found.Add(new Profile { Id = id, Name = name, Command = id == "posh" ? "posh" : exe, Args = args, Icon = icon, Source = id == "posh" ? "built-in" : "detected" });
+                found.Add(new Profile { Id = id, Name = name, Command = id == "posh" ? "posh" : exe, Args = args, Source = id == "posh" ? "built-in" : "detected" });
         }
         var sys = Path.Combine(Environment.GetEnvironmentVariable("SystemRoot") ?? @"C:\Windows", "System32");
         var programs = Environment.GetEnvironmentVariable("ProgramFiles") ?? @"C:\Program Files";
@@ -46,7 +46,7 @@ public static class Shells
             {
                 using var k = lxss!.OpenSubKey(sub);
                 if (k?.GetValue("DistributionName") is string distro)
-                    Add("wsl-" + distro.ToLowerInvariant(), distro, Path.Combine(sys, "wsl.exe"), "-d " + distro, "\uE8CD");
+                    Add("wsl-" + distro.ToLowerInvariant(), distro, Path.Combine(sys, "wsl.exe"), "-d " + distro);
             }
         }
         return _detected = found;
