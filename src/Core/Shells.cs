@@ -26,9 +26,9 @@ public static class Shells
     {
         if (_detected is not null && !force) return _detected;
         var found = new List<Profile>();
-        void Add(string id, string name, string? exe, string? args = null)
+        void Add(string id, string name, string exe, string? args = null)
         {
-            if (exe is not null && File.Exists(exe))
+            if (File.Exists(exe))
                 found.Add(new Profile { Id = id, Name = name, Command = id == "posh" ? "posh" : exe, Args = args, Source = id == "posh" ? "built-in" : "detected" });
         }
         var sys = Path.Combine(Environment.GetEnvironmentVariable("SystemRoot") ?? @"C:\Windows", "System32");
