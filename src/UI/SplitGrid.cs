@@ -38,8 +38,10 @@ public sealed class SplitGrid : Grid
             Focusable = false,
             Cursor = horiz ? Cursors.SizeWE : Cursors.SizeNS,
         };
-        // Only the splitter and b get a cell index; a keeps the default index 0, which is the
-        // first cell in either orientation.
+        // a may come from the second cell of another split, so it is put back in the first cell
+        // (column and row 0) before the splitter and b get theirs.
+        Grid.SetColumn(a, 0);
+        Grid.SetRow(a, 0);
         if (horiz)
         {
             // The 60-pixel minimums here match the clamp bounds in Nudge, so the splitter and

@@ -228,7 +228,8 @@ public sealed class TabHeader : Border
         box.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Finish(true); e.Handled = true; } else if (e.Key == Key.Escape) { Finish(false); e.Handled = true; } };
         // Losing focus counts as confirming, so clicking away keeps the edited text.
         box.LostKeyboardFocus += (_, _) => Finish(true);
-        // Focus and selection wait for Loaded, once the box is in the visual tree.
-        box.Loaded += (_, _) => { box.Focus(); box.SelectAll(); };
+        // Focus and selection wait for Loaded, once the box is in the visual tree, and then for
+        // Input priority, so they run after a terminal focus that activating the tab queued there.
+        box.Loaded += (_, _) => box.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () => { box.Focus(); box.SelectAll(); });
     }
 }
