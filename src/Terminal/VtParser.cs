@@ -39,10 +39,10 @@ public sealed class VtParser
     /// </summary>
     private int _curParam = -1;
     /// <summary>
-    /// Once set it stays set for the rest of the sequence, which lets ExtendedColor tell
-    /// 38:2::r:g:b from 38;2;r;g;b.
+    /// Indices of the parameters that follow a colon, which lets Sgr skip sub-parameters and
+    /// ExtendedColor tell 38:2::r:g:b from 38;2;r;g;b.
     /// </summary>
-    private bool _subParam;               // current/last param was colon-separated
+    private readonly HashSet<int> _subParams = new();
     /// <summary>
     /// _csiPrefix holds a private marker seen right after CSI; _intermediate holds the last byte in
     /// 0x20–0x2F, and when it is nonzero CsiDispatch handles only DECSCUSR and DECSTR.
@@ -279,7 +279,7 @@ public sealed class VtParser
         switch (c)
         {
             // CSI starts with all parameter, prefix and intermediate state cleared.
-            case '[': _state = State.CsiEntry; _params.Clear(); _curParam = -1; _csiPrefix = '\0'; _intermediate = '\0'; _subParam = false; break;
+            case '[': _state = State.CsiEntry; _params.Clear(); _curParam = -1; _csiPrefix = '\0'; _intermediate = '\0'; _subParams.Clear(); break;
             case ']': _state = State.OscString; _osc.Clear(); _escInOsc = false; break;
             // DCS, SOS, PM and APC all enter DcsString, whose content is ignored until its
             // terminator.
@@ -358,10 +358,11 @@ public sealed class VtParser
         // 65535.
         if (c >= '0' && c <= '9') { _state = State.CsiParam; _curParam = (_curParam < 0 ? 0 : _curParam) * 10 + (c - '0'); if (_curParam > 0xFFFF) _curParam = 0xFFFF; return; }
         // Both separators close the current parameter, and an empty one is stored as 0.
-        if (c == ';' || c == ':') { _state = State.CsiParam; if (c == ':') _subParam = true; _params.Add(_curParam < 0 ? 0 : _curParam); _curParam = -1; return; }
+        if (c == ';' || c == ':') { _state = State.CsiParam; _params.Add(_curParam < 0 ? 0 : _curParam); if (c == ':') _subParams.Add(_params.Count); _curParam = -1; return; }
         // A private marker counts only as the first byte after CSI; later ones are skipped.
         if (c == '?' || c == '>' || c == '=' || c == '<') { if (_state == State.CsiEntry) _csiPrefix = c; return; }
-        if (c >= 0x20 && c <= 0x2F) { _state = State.CsiIntermediate; _intermediate = c; return; }
+        // An intermediate byte closes the last parameter the same way, so ESC[5 q gives [5].
+        if (c >= 0x20 && c <= 0x2F) { if (_curParam >= 0 || _params.Count > 0) _params.Add(_curParam < 0 ? 0 : _curParam); _curParam = -1; _state = State.CsiIntermediate; _intermediate = c; return; }
         // The last parameter is added only if something was seen, so ESC[m leaves the list empty
         // while ESC[5;12H gives [5,12].
         if (c >= 0x40 && c <= 0x7E) { if (_curParam >= 0 || _params.Count > 0) _params.Add(_curParam < 0 ? 0 : _curParam); CsiDispatch(c); _state = State.Ground; return; }
@@ -527,6 +528,8 @@ public sealed class VtParser
         if (_params.Count == 0) { ResetPen(); return; }
         for (int i = 0; i < _params.Count; i++)
         {
+            // A sub-parameter belongs to the code before it, so ESC[4:3m never reads 3 as italic.
+            if (_subParams.Contains(i)) continue;
             int p = _params[i];
             switch (p)
             {
@@ -534,6 +537,9 @@ public sealed class VtParser
                 case 1: _flags |= CellFlags.Bold; break;
                 case 2: _flags |= CellFlags.Faint; break;
                 case 3: _flags |= CellFlags.Italic; break;
+                // 4:0 ends the underline and 4:2 doubles it; other styles, such as 4:3 (curly),
+                // draw a single line.
+                case 4 when _subParams.Contains(i + 1): _flags &= ~(CellFlags.Underline | CellFlags.DoubleUnderline); _flags |= _params[i + 1] switch { 0 => CellFlags.None, 2 => CellFlags.DoubleUnderline, _ => CellFlags.Underline }; break;
                 case 4: _flags |= CellFlags.Underline; break;
                 case 5: case 6: _flags |= CellFlags.Blink; break;
                 case 7: _flags |= CellFlags.Inverse; break;
@@ -580,9 +586,9 @@ public sealed class VtParser
         {
             int idx = i + 2;
             // 38;2;255;128;0 gives [38,2,255,128,0] with RGB from index 2; 38:2::255:128:0 gives
-            // [38,2,0,255,128,0], and since _subParam is set and four values follow, the empty
-            // colour-space id is skipped.
-            if (_params.Count - idx >= 4 && _subParam) idx++; // optional colorspace id when colon-separated
+            // [38,2,0,255,128,0], and since four colon-joined values follow, the empty colour-space
+            // id is skipped.
+            if (_params.Count - idx >= 4 && _subParams.Contains(idx + 3)) idx++; // optional colorspace id when colon-separated
             // Values are cast to byte, keeping only their low 8 bits.
             var col = TermColor.Rgb((byte)_params[idx], (byte)_params[idx + 1], (byte)_params[idx + 2]);
             if (fg) _fg = col; else _bg = col;

@@ -39,7 +39,7 @@ public class EngineTests
     [Fact]
     public void SgrSetsColoursAndAttributes()
     {
-        Feed("\x1b[1;4;31mA\x1b[38;2;10;20;30;48;5;200mB\x1b[38:2::1:2:3mC\x1b[22;24;39;49;97mD\x1b[mE");
+        Feed("\x1b[1;4;31mA\x1b[38;2;10;20;30;48;5;200mB\x1b[38:2::1:2:3mC\x1b[22;24;39;49;97mD\x1b[mE\x1b[4:3mF\x1b[1;4:0mG");
         var c = _b.LineAt(0).Cells;
         Assert.Equal(CellFlags.Bold | CellFlags.Underline, c[0].Flags);
         Assert.Equal(TermColor.Palette(1), c[0].Fg);
@@ -50,6 +50,9 @@ public class EngineTests
         Assert.Equal(TermColor.Palette(15), c[3].Fg);
         Assert.True(c[3].Bg.IsDefault);
         Assert.True(c[4].Fg.IsDefault);
+        // A colon sub-parameter picks the underline style and is not read as a code of its own.
+        Assert.Equal(CellFlags.Underline, c[5].Flags);
+        Assert.Equal(CellFlags.Bold, c[6].Flags);
     }
 
     [Fact]
@@ -152,9 +155,10 @@ public class EngineTests
     [Fact]
     public void ModesFollowDecSetAndFullResetClearsThem()
     {
-        Feed("\x1b[?1;1002;1006;2004;1004hab\x1b[4h\x1b[1G_");
+        Feed("\x1b[?1;1002;1006;2004;1004hab\x1b[4h\x1b[1G_\x1b[5 q");
         Assert.Equal((true, MouseMode.Button, true, true), (_p.ApplicationCursorKeys, _p.MouseMode, _p.BracketedPaste, _p.FocusReporting));
         Assert.Equal("_ab", Row(0));
+        Assert.Equal(5, _p.CursorShape);
         // The bytes PaneView.Restart feeds.
         _p.Feed("\u001bc"u8);
         Assert.Equal((false, MouseMode.None, false), (_p.ApplicationCursorKeys, _p.MouseMode, _p.BracketedPaste));
