@@ -123,10 +123,14 @@ public partial class App : Application
         // UI.
         if (!save) return; // hand-edited file: applied from disk already, don't rewrite it
         // Replacing the timer restarts the 300 ms wait, so a burst of changes produces one save.
-        // That save runs on a thread-pool thread and ignores its errors.
+        // That save runs on the UI thread, where Settings is changed, and a failure is shown in
+        // every window.
         _saveTimer?.Dispose();
-        _saveTimer = new Timer(_ => { try { SettingsStore.Save(Settings); } catch { } },
-            null, 300, Timeout.Infinite);
+        _saveTimer = new Timer(_ => Current?.Dispatcher.BeginInvoke(() =>
+        {
+            try { SettingsStore.Save(Settings); }
+            catch (Exception e) { foreach (var w in Current.Windows.OfType<MainWindow>()) w.Toast("Settings not saved: " + e.Message, 5000); }
+        }), null, 300, Timeout.Infinite);
     }
 
     // Hand-edited settings.json applies instantly (debounced against half-writes).

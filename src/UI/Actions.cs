@@ -225,7 +225,10 @@ public static class Actions
                 {
                     // Each element is deserialized with the app's own JSON options, so field names
                     // must match the ColorScheme mapping.
-                    var sc = JsonSerializer.Deserialize<ColorScheme>(s.GetRawText(), SettingsStore.Json);
+                    // An element that does not read as a scheme is skipped.
+                    ColorScheme? sc;
+                    try { sc = JsonSerializer.Deserialize<ColorScheme>(s.GetRawText(), SettingsStore.Json); }
+                    catch (JsonException) { continue; }
                     if (sc is null || string.IsNullOrEmpty(sc.Name)) continue;
                     // Matching by name ignores case, so an imported scheme replaces any existing
                     // one with that name and is appended at the end of the list.

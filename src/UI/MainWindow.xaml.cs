@@ -104,8 +104,14 @@ public sealed partial class MainWindow : Window
             // enumeration.
             foreach (var t in _tabs.ToList())
                 foreach (var pane in t.AllPanes.ToList()) pane.Close();
-            // Only the window that registered the hotkey unregisters it.
-            if (_ownsHotkey) Win32.UnregisterGlobalHotkey(this);
+            // Only the window that registered the hotkey unregisters it, and then hands it to another
+            // open window.
+            if (_ownsHotkey)
+            {
+                Win32.UnregisterGlobalHotkey(this);
+                _hotkeyOwnerAssigned = false;
+                foreach (var w in Application.Current.Windows.OfType<MainWindow>()) if (w != this) w.TryRegisterHotkey();
+            }
         };
 
         MinButton.Click += (_, _) => WindowState = WindowState.Minimized;

@@ -761,8 +761,9 @@ public sealed class SettingsPanel
             "Runs inside the shell each time the profile starts: dot-sourced in posh and PowerShell, `call` in cmd, `source` in bash and WSL."));
         var cmds = new WpfTextBox { Text = cur.StartupCommands ?? "", AcceptsReturn = true, MinHeight = 74, TextWrapping = TextWrapping.NoWrap, FontFamily = new FontFamily("Cascadia Mono, Consolas"), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         // Multi-line box: Enter inserts a newline, so commits happen only on blur or unload, and
-        // only when the text changed.
-        void CommitCommands() { if (cmds.Text != (cur.StartupCommands ?? "")) Edit(p => p.StartupCommands = cmds.Text); }
+        // only when the text changed since the last commit.
+        var cmdsText = cmds.Text;
+        void CommitCommands() { if (cmds.Text != cmdsText) { cmdsText = cmds.Text; Edit(p => p.StartupCommands = cmdsText); } }
         cmds.LostFocus += (_, _) => CommitCommands();
         cmds.Unloaded += (_, _) => CommitCommands();
         ed.Children.Add(Row("Startup commands", cmds, "Run after the startup script, one per line."));
