@@ -178,9 +178,10 @@ public sealed class VtParser
             case State.CsiEntry:
             case State.CsiParam: CsiByte((char)cp); break;
             case State.CsiIntermediate:
-                // Only a byte in 0x40–0x7E dispatches; any further intermediate replaces the
+                // Only a byte in 0x40–0x7E dispatches, through CsiByte so the parameter before the
+                // intermediate is kept (ESC[5 q gives [5]); any further intermediate replaces the
                 // stored one.
-                if (cp >= 0x40 && cp <= 0x7E) { CsiDispatch((char)cp); _state = State.Ground; }
+                if (cp >= 0x40 && cp <= 0x7E) CsiByte((char)cp);
                 else _intermediate = (char)cp;
                 break;
             case State.OscString:
@@ -361,8 +362,7 @@ public sealed class VtParser
         if (c == ';' || c == ':') { _state = State.CsiParam; _params.Add(_curParam < 0 ? 0 : _curParam); if (c == ':') _subParams.Add(_params.Count); _curParam = -1; return; }
         // A private marker counts only as the first byte after CSI; later ones are skipped.
         if (c == '?' || c == '>' || c == '=' || c == '<') { if (_state == State.CsiEntry) _csiPrefix = c; return; }
-        // An intermediate byte closes the last parameter the same way, so ESC[5 q gives [5].
-        if (c >= 0x20 && c <= 0x2F) { if (_curParam >= 0 || _params.Count > 0) _params.Add(_curParam < 0 ? 0 : _curParam); _curParam = -1; _state = State.CsiIntermediate; _intermediate = c; return; }
+        if (c >= 0x20 && c <= 0x2F) { _state = State.CsiIntermediate; _intermediate = c; return; }
         // The last parameter is added only if something was seen, so ESC[m leaves the list empty
         // while ESC[5;12H gives [5,12].
         if (c >= 0x40 && c <= 0x7E) { if (_curParam >= 0 || _params.Count > 0) _params.Add(_curParam < 0 ? 0 : _curParam); CsiDispatch(c); _state = State.Ground; return; }
