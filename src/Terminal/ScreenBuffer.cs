@@ -9,16 +9,16 @@ namespace PoshTerm.Terminal;
 /// <summary>256 palette + truecolor + default.</summary>
 public readonly struct TermColor : IEquatable<TermColor>
 {
-    public readonly byte Kind; // 0 default,1 indexed,2 rgb
+    public readonly byte Kind; // a TermColorKind value
     public readonly byte R, G, B;
     private TermColor(byte kind, byte r, byte g, byte b) { Kind = kind; R = r; G = g; B = b; }
-    public static readonly TermColor Default = new(0, 0, 0, 0);
+    public static readonly TermColor Default = new(TermColorKind.Default, 0, 0, 0);
     /// <summary>
     /// The index is clamped to 0–255 and kept in R with G and B zero, which is why Index reads R.
     /// </summary>
-    public static TermColor Palette(int i) => new(1, (byte)Math.Clamp(i, 0, 255), 0, 0);
-    public static TermColor Rgb(byte r, byte g, byte b) => new(2, r, g, b);
-    public bool IsDefault => Kind == 0;
+    public static TermColor Palette(int i) => new(TermColorKind.Indexed, (byte)Math.Clamp(i, 0, 255), 0, 0);
+    public static TermColor Rgb(byte r, byte g, byte b) => new(TermColorKind.Rgb, r, g, b);
+    public bool IsDefault => Kind == TermColorKind.Default;
     public int Index => R;
     public bool Equals(TermColor o) => Kind == o.Kind && R == o.R && G == o.G && B == o.B;
     public override bool Equals(object? o) => o is TermColor c && Equals(c);

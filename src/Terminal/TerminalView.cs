@@ -447,19 +447,19 @@ public sealed class TerminalView : FrameworkElement
     int ViewIndexOf(int y) => Buffer.ScrollbackCount - _viewOffset + y;
 
     /// <summary>
-    /// Kind 0 uses the scheme default, kind 1 uses the 256-entry palette, and any other kind is
-    /// direct RGB.
+    /// Kind Default uses the scheme default, kind Indexed uses the 256-entry palette, and any other
+    /// kind is direct RGB.
     /// </summary>
     Color ResolveFg(TermColor c, CellFlags f) => c.Kind switch
     {
-        0 => Hex(_scheme.Foreground),
-        1 => _paletteColors[c.Index],
+        TermColorKind.Default => Hex(_scheme.Foreground),
+        TermColorKind.Indexed => _paletteColors[c.Index],
         _ => Color.FromRgb(c.R, c.G, c.B),
     };
     Color ResolveBg(TermColor c) => c.Kind switch
     {
-        0 => Hex(_scheme.Background),
-        1 => _paletteColors[c.Index],
+        TermColorKind.Default => Hex(_scheme.Background),
+        TermColorKind.Indexed => _paletteColors[c.Index],
         _ => Color.FromRgb(c.R, c.G, c.B),
     };
 
@@ -584,8 +584,8 @@ public sealed class TerminalView : FrameworkElement
         // Returns a null background when the cell uses the default and is not inverted, which
         // tells OnRender to skip drawing it.
         bool inv = ((c.Flags & CellFlags.Inverse) != 0) ^ reverseAll;
-        Color fg = c.Fg.Kind == 0 ? fgDef : ResolveFg(c.Fg, c.Flags);
-        Color? bg = c.Bg.Kind == 0 ? null : ResolveBg(c.Bg);
+        Color fg = c.Fg.Kind == TermColorKind.Default ? fgDef : ResolveFg(c.Fg, c.Flags);
+        Color? bg = c.Bg.Kind == TermColorKind.Default ? null : ResolveBg(c.Bg);
         // Faint text keeps its colour with alpha 150.
         if ((c.Flags & CellFlags.Faint) != 0) fg = Color.FromArgb(150, fg.R, fg.G, fg.B);
         // When inverted, the default background stands in for a missing one, and both colours come
