@@ -683,7 +683,7 @@ public sealed class TerminalView : FrameworkElement
         switch (shape)
         {
             case "block":
-                dc.DrawRectangle(Brush2(brush, 0.8), null, new Rect(cx, cy, _cellW, _cellH));
+                dc.DrawRectangle(WithOpacity(brush, 0.8), null, new Rect(cx, cy, _cellW, _cellH));
                 // The cursor position is clamped into the grid before indexing the screen row, so
                 // the lookup stays in bounds. The character under a block cursor is redrawn in the
                 // background colour so it stays readable.
@@ -704,7 +704,7 @@ public sealed class TerminalView : FrameworkElement
     /// Rebuilds a solid brush at the given opacity through the cache, so 0.8 gives alpha 204; other
     /// brush types are returned unchanged.
     /// </summary>
-    Brush Brush2(Brush b, double opacity)
+    Brush WithOpacity(Brush b, double opacity)
     {
         if (b is SolidColorBrush s)
         {

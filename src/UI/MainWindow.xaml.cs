@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
         _profiles = App.Profiles;
         // Runs before the window is shown, so Left, Top and WindowStartupLocation still take
         // effect.
-        RestoreBounds_();
+        LoadBounds();
 
         SourceInitialized += OnSourceInitialized;
         Loaded += (_, _) =>
@@ -324,7 +324,7 @@ public sealed partial class MainWindow : Window
     /// area. A missing file, bad JSON or a missing key throws and the catch keeps the XAML
     /// defaults; the StartMaximized setting applies either way.
     /// </summary>
-    private void RestoreBounds_()
+    private void LoadBounds()
     {
         try
         {
@@ -480,7 +480,7 @@ public sealed partial class MainWindow : Window
             t.Header.Refresh(t == tab);
         }
         foreach (var p in tab.AllPanes) p.SetActive(p == tab.Active, tab.AllPanes.Count > 1);
-        tab.Header.BringIntoView_(TabScroller);
+        tab.Header.ScrollIntoView(TabScroller);
         UpdateTitle();
         ApplyChromeForActive();
         // Focus is deferred to Input priority so it runs after the dispatcher has processed the

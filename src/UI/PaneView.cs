@@ -184,9 +184,9 @@ public sealed class PaneView : Grid
         Term.FontSizeAdjust = _zoom;
         // The scheme is looked up again from App.Settings rather than from the settings last
         // passed to ApplyAppearance.
-        Term.ApplyLook(_look, Term_Scheme());
+        Term.ApplyLook(_look, LookScheme());
     }
-    private ColorScheme Term_Scheme() =>
+    private ColorScheme LookScheme() =>
         App.Settings.Schemes.FirstOrDefault(x => x.Name.Equals(_look.ColorScheme, StringComparison.OrdinalIgnoreCase))
      ?? BuiltInSchemes.All.FirstOrDefault(x => x.Name.Equals(_look.ColorScheme, StringComparison.OrdinalIgnoreCase))
      ?? BuiltInSchemes.All[0];

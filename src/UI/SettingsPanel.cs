@@ -373,7 +373,7 @@ public sealed class SettingsPanel
     /// A slider with a right-aligned value label. The label text comes from fmt; set receives the
     /// value rounded to three decimals.
     /// </summary>
-    private static FrameworkElement Slider_(double value, double min, double max, double step, Action<double> set, Func<double, string> fmt)
+    private static FrameworkElement LabeledSlider(double value, double min, double max, double step, Action<double> set, Func<double, string> fmt)
     {
         var g = new Grid { MinWidth = 180 };
         // The slider column stops growing at 364 px, and the label column is a fixed 56 px.
@@ -622,11 +622,11 @@ public sealed class SettingsPanel
             d.BackgroundImageAlignment, v => { d.BackgroundImageAlignment = v; Changed(); })));
         // Unset values start the sliders at 25% image opacity, 0 px blur and 88% background
         // opacity. Moving a slider stores an explicit value.
-        s.Children.Add(Row("Image opacity", Slider_(d.BackgroundImageOpacity ?? 0.25, 0, 1, 0.01, v => { d.BackgroundImageOpacity = v; Changed(); }, v => $"{v * 100:0}%")));
-        s.Children.Add(Row("Image blur", Slider_(d.BackgroundImageBlur ?? 0, 0, 30, 1, v => { d.BackgroundImageBlur = v; Changed(); }, v => $"{v:0}px")));
+        s.Children.Add(Row("Image opacity", LabeledSlider(d.BackgroundImageOpacity ?? 0.25, 0, 1, 0.01, v => { d.BackgroundImageOpacity = v; Changed(); }, v => $"{v * 100:0}%")));
+        s.Children.Add(Row("Image blur", LabeledSlider(d.BackgroundImageBlur ?? 0, 0, 30, 1, v => { d.BackgroundImageBlur = v; Changed(); }, v => $"{v:0}px")));
 
         s.Children.Add(Section("Transparency"));
-        s.Children.Add(Row("Background color opacity", Slider_(d.BackgroundOpacity ?? 0.88, 0, 1, 0.01, v => { d.BackgroundOpacity = v; Changed(); }, v => $"{v * 100:0}%"),
+        s.Children.Add(Row("Background color opacity", LabeledSlider(d.BackgroundOpacity ?? 0.88, 0, 1, 0.01, v => { d.BackgroundOpacity = v; Changed(); }, v => $"{v * 100:0}%"),
             "Below 100% lets the window material (acrylic / mica) or your desktop show through."));
     }
 
@@ -638,7 +638,7 @@ public sealed class SettingsPanel
     {
         var w = App.Settings.Window;
         s.Children.Add(Header("Window"));
-        s.Children.Add(Row("Window opacity", Slider_(w.Opacity, 0.2, 1, 0.01, v => { w.Opacity = v; App.SettingsChanged(true); }, v => $"{v * 100:0}%"), "Fades the whole window, text included."));
+        s.Children.Add(Row("Window opacity", LabeledSlider(w.Opacity, 0.2, 1, 0.01, v => { w.Opacity = v; App.SettingsChanged(true); }, v => $"{v * 100:0}%"), "Fades the whole window, text included."));
         s.Children.Add(Row("Window material", Combo([("acrylic", "Acrylic — blurred glass"), ("mica", "Mica"), ("tabbed", "Mica Alt"), ("none", "None — solid")], w.Material, v => { w.Material = v; App.SettingsChanged(true); }),
             Win32.BackdropSupported ? "Lower the background opacity (Background page) to see the material." : "Acrylic and Mica need Windows 11 22H2 or newer; this PC will use a solid background."));
         // Whitespace is trimmed before storing. Per the hint, an empty value turns the global
@@ -903,18 +903,18 @@ public sealed class SettingsPanel
             };
             // Matches by chord text, so the row being re-recorded gets an accent border.
             if (_recording?.chord == chordText) key.BorderBrush = (Brush)Application.Current.Resources["AccentBrush"];
-            var actions2 = new StackPanel { Orientation = Orientation.Horizontal };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal };
             var chordCopy = chord;
             var actionCopy = action;
             // Starts a recording that carries the old chord's text, so OnKey can unbind the old
             // chord once the new one differs.
-            actions2.Children.Add(Btn("Change", () => { _recording = (chordCopy.ToString(), actionCopy); Render(); }));
-            actions2.Children.Add(Btn("Remove", () => RemoveBinding(chordCopy)));
-            Grid.SetRow(label, row); Grid.SetRow(key, row); Grid.SetRow(actions2, row);
-            Grid.SetColumn(key, 1); Grid.SetColumn(actions2, 2);
+            buttons.Children.Add(Btn("Change", () => { _recording = (chordCopy.ToString(), actionCopy); Render(); }));
+            buttons.Children.Add(Btn("Remove", () => RemoveBinding(chordCopy)));
+            Grid.SetRow(label, row); Grid.SetRow(key, row); Grid.SetRow(buttons, row);
+            Grid.SetColumn(key, 1); Grid.SetColumn(buttons, 2);
             grid.Children.Add(label);
             grid.Children.Add(key);
-            grid.Children.Add(actions2);
+            grid.Children.Add(buttons);
             row++;
         }
 

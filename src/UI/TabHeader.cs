@@ -160,7 +160,7 @@ public sealed class TabHeader : Border
         if (active) BeginAnimation(OpacityProperty, null);
     }
 
-    public void BringIntoView_(ScrollViewer sv)
+    public void ScrollIntoView(ScrollViewer sv)
     {
         // Deferred to Loaded priority so the header has been laid out and its position and
         // ActualWidth are current.
