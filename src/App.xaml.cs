@@ -52,7 +52,7 @@ public partial class App : Application
         (Settings, SettingsError) = SettingsStore.Load();
         WatchSettings();
         // The window is created after Load, so it is built with the loaded settings.
-        var w = new MainWindow(); w.Show();
+        new MainWindow().Show();
     }
 
     public static void LogError(Exception e) => LogCrash(e);

@@ -936,9 +936,9 @@ public sealed class TerminalView : FrameworkElement
         {
             // Ctrl+click opens the link that UpdateHoverLink is currently showing, instead of
             // starting a selection.
-            if ((Keyboard.Modifiers & ModifierKeys.Control) != 0 && _hoverLink is var h && h is not null)
+            if ((Keyboard.Modifiers & ModifierKeys.Control) != 0 && _hoverLink is { } h)
             {
-                OpenLink(h.Value.url);
+                OpenLink(h.url);
                 e.Handled = true;
                 return;
             }
@@ -972,7 +972,7 @@ public sealed class TerminalView : FrameworkElement
         base.OnMouseMove(e);
         var p = e.GetPosition(this);
         var (vi, col, row) = HitTest(p);
-        // While a reported button is held, motion is sent only in Drag mode or above.
+        // While a reported button is held, motion is sent only in Button mode or above.
         if (_reportingButton >= 0 && MouseReporting && Parser.MouseMode >= MouseMode.Button)
         { ReportMouse(_reportingButton, Math.Min(col, Buffer.Cols - 1), row, false, true); return; }
         // In Any mode, motion with no button held is reported with button code 3.
@@ -1009,7 +1009,7 @@ public sealed class TerminalView : FrameworkElement
         }
         // Word and line selections leave _selecting false, so they finish at once; a plain click
         // without movement leaves equal ends and is cleared here.
-        if ((_selecting || e.ChangedButton == MouseButton.Left))
+        if (_selecting || e.ChangedButton == MouseButton.Left)
         {
             bool wasDrag = _selecting;
             _selecting = false;
@@ -1096,7 +1096,7 @@ public sealed class TerminalView : FrameworkElement
         // moving within one link costs nothing.
         if (hit?.url != _hoverLink?.url || hit?.c0 != _hoverLink?.c0)
         {
-            _hoverLink = hit is null ? null : (hit.Value.vi, hit.Value.Item2, hit.Value.Item3, hit.Value.Item4);
+            _hoverLink = hit;
             Cursor = _hoverLink is null ? Cursors.IBeam : Cursors.Hand;
             Invalidate();
         }
@@ -1155,7 +1155,7 @@ public sealed class TerminalView : FrameworkElement
     }
 
     // ---------- find ----------
-    readonly System.Collections.Generic.List<(int vi, int c0, int c1)> _matches = new();
+    readonly List<(int vi, int c0, int c1)> _matches = new();
     /// <summary>
     /// -1 means no current match; otherwise it indexes _matches, which is kept in ascending row
     /// order.

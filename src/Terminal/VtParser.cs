@@ -185,7 +185,7 @@ public sealed class VtParser
                 else _intermediate = (char)cp;
                 break;
             case State.OscString:
-                _osc.Append((char.ConvertFromUtf32(cp)));
+                _osc.Append(char.ConvertFromUtf32(cp));
                 // Caps OSC text at 1,048,576 UTF-16 chars; a longer string is dropped and parsing
                 // returns to Ground.
                 if (_osc.Length > 1_048_576) { _osc.Clear(); _state = State.Ground; }

@@ -185,7 +185,7 @@ public sealed class SettingsPanel
         Fit();
         // The handler is kept in a variable so the close callback can remove this exact delegate.
         // Otherwise a closed card would keep being resized.
-        System.Windows.SizeChangedEventHandler onSize = (_, _) => Fit();
+        SizeChangedEventHandler onSize = (_, _) => Fit();
         win.OverlayHost.SizeChanged += onSize;
 
         // The close callback clears _open, which ends RecordingKeys, and detaches the resize

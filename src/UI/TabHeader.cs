@@ -119,7 +119,7 @@ public sealed class TabHeader : Border
     {
         // Walks visual parents up from the clicked element and returns true for the close button
         // or anything inside it.
-        for (var p = d; p != null; p = System.Windows.Media.VisualTreeHelper.GetParent(p))
+        for (var p = d; p != null; p = VisualTreeHelper.GetParent(p))
             if (p == ancestor) return true;
         return false;
     }
@@ -130,7 +130,7 @@ public sealed class TabHeader : Border
         var pos = e.GetPosition(panel);
         // Horizontal movement under 6 pixels from the press is ignored, so a plain click never
         // reorders.
-        if (Math.Abs(pos.X - _dragStart.X) < 6 && panel.Children.IndexOf(this) >= 0 && Math.Abs(pos.X - _dragStart.X) < 6) return;
+        if (Math.Abs(pos.X - _dragStart.X) < 6) return;
         int from = panel.Children.IndexOf(this), to = from;
         // Against siblings to the left, the target is the first one whose midpoint lies right of
         // the pointer; against siblings to the right, it is the last midpoint passed. Example:
